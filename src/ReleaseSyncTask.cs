@@ -1,0 +1,9 @@
+namespace JustRealSync
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    internal class ReleaseSyncTask
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace JustRealSync
+{
+    /// <summary>
+    /// Direction of a segment space update.
+    /// </summary>
+    internal enum UpdateSegmentSpaceType { Increase, Decrease };
+}
