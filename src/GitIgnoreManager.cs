@@ -63,7 +63,7 @@ public class GitIgnoreManager {
 	}
 
 	public IEnumerable<string> Accepted(IEnumerable<string> inputs) {
-		return this._parser.Accepted(inputs);
+		return inputs.Where(input => this.Accepts(input, false));
 	}
 
 	private void InitializeParser() {

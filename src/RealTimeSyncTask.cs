@@ -245,7 +245,7 @@ public class RealTimeSyncTask : IDisposable {
 
 			//Iteration
 			bool anyOp = this._syncOps.TryDequeue(out SyncOperation op);
-			this.Status = anyOp ? RunningStatus.Working : RunningStatus.WaitingForChanges;
+			this.Status = anyOp ? RunningStatus.Syncing : RunningStatus.WaitingForChanges;
 
 			if(anyOp) {
 				this._logger.Write($"Execution: {op}");

@@ -1,0 +1,63 @@
+namespace JustRealSync.Tests;
+
+public class BaseSpaceTests {
+	private static IBaseSpace NewSpace(string kind) =>
+		kind == "sqlite" ? new SQLiteBaseSpace(TestFolders.NewDir()) : new FileSystemBaseSpace(TestFolders.NewDir());
+
+	[Theory]
+	[InlineData("folder")]
+	public void Sync_operations_apply_to_the_base(string kind) {
+		IBaseSpace space = NewSpace(kind);
+		string work = TestFolders.NewDir();
+		string file = TestFolders.Write(work, "d/f.txt", "one");
+		int trim = work.Length + 1;
+
+		Assert.True(new CreateSyncOperation(Path.Combine(work, "d"), trim, space).Execute());
+		Assert.True(new CreateSyncOperation(file, trim, space).Execute());
+		Assert.True(space.ContainsDirectory("d"));
+		Assert.Equal("one", TestFolders.Read(space, "d/f.txt"));
+
+		File.WriteAllText(file, "two");
+		Assert.True(new ChangeSyncOperation(file, trim, space).Execute());
+		Assert.Equal("two", TestFolders.Read(space, "d/f.txt"));
+
+		Assert.True(new RenameSyncOperation(file, Path.Combine(work, "d/g.txt"), trim, space).Execute());
+		Assert.False(space.ContainsFile("d/f.txt"));
+		Assert.Equal("two", TestFolders.Read(space, "d/g.txt"));
+
+		Assert.True(new DeleteSyncOperation(Path.Combine(work, "d/g.txt"), trim, space).Execute());
+		Assert.False(space.ContainsFile("d/g.txt"));
+	}
+
+	[Fact]
+	public void FileSystemBaseSpace_keeps_the_base_in_a_folder() {
+		string baseDir = TestFolders.NewDir(), work = TestFolders.NewDir();
+		FileSystemBaseSpace space = new(baseDir);
+		string source = TestFolders.Write(work, "a.txt", "A");
+		File.SetLastWriteTime(source, new DateTime(2026, 1, 1));
+
+		Assert.True(space.Add(work, "dir"));
+		Assert.True(space.Add(source, "dir/sub/a.txt"));
+		Assert.Equal(["dir", "dir/sub"], space.EnumerateDirectories().Order());
+		Assert.Equal(["dir/sub/a.txt"], space.EnumerateFiles());
+		Assert.True(space.ContainsFile("dir/sub/a.txt"));
+		Assert.False(space.ContainsDirectory("dir/sub/a.txt"));
+		Assert.Equal(new DateTime(2026, 1, 1), space.GetLastModifiedTime("dir/sub/a.txt"));
+
+		string released = Path.Combine(work, "released.txt");
+		space.ReleaseFile("dir/sub/a.txt", released, false);
+		Assert.Equal("A", File.ReadAllText(released));
+		File.WriteAllText(released, "changed");
+		Assert.Throws<IOException>(() => space.ReleaseFile("dir/sub/a.txt", released, false));
+		space.ReleaseFile("dir/sub/a.txt", released, true);
+		Assert.Equal("A", File.ReadAllText(released));
+
+		Assert.True(space.Move("dir", "moved"));
+		Assert.Equal("A", File.ReadAllText(Path.Combine(baseDir, "moved/sub/a.txt")));
+		Assert.ThrowsAny<Exception>(() => space.Add(source, "moved/sub/a.txt"));
+		Assert.ThrowsAny<Exception>(() => space.Move("missing", "other"));
+		Assert.True(space.Delete("moved"));
+		Assert.ThrowsAny<Exception>(() => space.Delete("moved"));
+		Assert.Empty(space.EnumerateDirectories());
+	}
+}
