@@ -131,7 +131,6 @@ public class RealTimeSyncTask : IDisposable {
 				                                     NotifyFilters.Attributes       |
 				                                     NotifyFilters.Size             | 
 				                                     NotifyFilters.LastWrite        |
-				                                     NotifyFilters.LastAccess       | 
 				                                     NotifyFilters.CreationTime     | 
 				                                     NotifyFilters.Security, 
 				                      IncludeSubdirectories = true,
@@ -172,12 +171,14 @@ public class RealTimeSyncTask : IDisposable {
 	/// </summary>
 	/// <exception cref="Exception"></exception>
 	public void Start() {
-		// A task can start only from NotRunning. Status moves to Starting only once the thread has
-		// begun, so two quick calls to Start can both pass this check.
+		// A task can start only from NotRunning. Status moves to Starting before the thread begins,
+		// so a second call to Start throws and a Stop right after waits for the thread.
 		if (this.Status != RunningStatus.NotRunning) {
 			throw new Exception("This task is already running.");
 		}
 		
+		this.Status = RunningStatus.Starting;
+		this._shutdownEvent.Reset();
 		this.StartThread(ref this._runningThread, this.Run);
 	}
 
@@ -189,10 +190,12 @@ public class RealTimeSyncTask : IDisposable {
 			return;
 		}
 
-		this.EndRunning();
+		this._shutdownEvent.Set();
 		// Blocks until the worker finishes its current iteration. The wait between iterations ends
-		// early once the shutdown event is set.
+		// early once the shutdown event is set. The task is marked NotRunning only after that, so
+		// whatever the worker was doing, it leaves the task stopped.
 		this._runningThread!.Join();
+		this.EndRunning();
 	}
 
 	private void EndRunning() {
