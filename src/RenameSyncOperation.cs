@@ -15,8 +15,7 @@ namespace JustRealSync
 
         public override bool Execute()
         {
-            // The result comes straight from the space's Move, so it tells nothing about whether
-            // anything was moved.
+            // The result comes straight from the space's Move, which fails when nothing is at the old path.
             return BaseSpace.Move(GetPathInSpace(OldSourcePath), GetPathInSpace(SourcePath));
         }
 

@@ -36,8 +36,7 @@ namespace JustRealSync
         public void Initialize()
         {
             const string indexerDbName = "indexer.db";
-            // Paths are joined with a backslash, so the layout assumes Windows separators.
-            var path = SpacePath + "\\" + indexerDbName;
+            var path = GetFSPath(indexerDbName);
             var connectionString = $"Data Source={path}";
             _indexerConnection = new SqliteConnection(connectionString);
             _indexerConnection.Open();
@@ -95,8 +94,48 @@ namespace JustRealSync
                 && TransferFile(sourcePath, pathInSpace, overwrite: true);
         }
 
+        /// <summary>
+        /// Renames a file, or a folder with every row beneath it, in the index and in the segments;
+        /// the data and the segments' remaining space stay as they are.
+        /// </summary>
         public bool Move(string oldPathInSpace, string pathInSpace)
         {
+            if (!CheckPathInSpaceExists(oldPathInSpace, out _))
+                return false;
+
+            // Only a folder has rows under its path followed by a separator.
+            var movedRows = new List<(string Filename, long? SegmentId)>();
+            using (var selectMovedRowsCmd = new SqliteCommand(@"
+                SELECT filename, base_index
+                FROM indexes
+                WHERE filename = @filename OR substr(filename, 1, length(@prefix)) = @prefix", _indexerConnection))
+            {
+                selectMovedRowsCmd.Parameters.AddWithValue("@filename", oldPathInSpace);
+                selectMovedRowsCmd.Parameters.AddWithValue("@prefix", oldPathInSpace + Path.DirectorySeparatorChar);
+                using var reader = selectMovedRowsCmd.ExecuteReader();
+                while (reader.Read())
+                {
+                    movedRows.Add((reader.GetString(0), reader.IsDBNull(1) ? null : reader.GetInt64(1)));
+                }
+            }
+
+            foreach (var (filename, segmentId) in movedRows)
+            {
+                var newFilename = pathInSpace + filename[oldPathInSpace.Length..];
+                using var renameIndexCmd = new SqliteCommand("UPDATE indexes SET filename = @newFilename WHERE filename = @filename", _indexerConnection);
+                renameIndexCmd.Parameters.AddWithValue("@newFilename", newFilename);
+                renameIndexCmd.Parameters.AddWithValue("@filename", filename);
+                renameIndexCmd.ExecuteNonQuery();
+
+                if (segmentId is not null)
+                {
+                    using var renameDataCmd = new SqliteCommand("UPDATE files SET filename = @newFilename WHERE filename = @filename", GetSegmentConnection(segmentId.Value));
+                    renameDataCmd.Parameters.AddWithValue("@newFilename", newFilename);
+                    renameDataCmd.Parameters.AddWithValue("@filename", filename);
+                    renameDataCmd.ExecuteNonQuery();
+                }
+            }
+
             return true;
         }
 
@@ -476,7 +515,7 @@ namespace JustRealSync
         private SqliteConnection GetSegmentConnection(long segmentId)
         {
             var path = $"part_{segmentId}.db";
-            var realPath = SpacePath + "\\" + path;
+            var realPath = GetFSPath(path);
             var connectionString = $"Data Source={realPath}";
 
             // A cached connection may have been closed, so it is reopened instead of recreated.

@@ -6,6 +6,7 @@ public class BaseSpaceTests {
 
 	[Theory]
 	[InlineData("folder")]
+	[InlineData("sqlite")]
 	public void Sync_operations_apply_to_the_base(string kind) {
 		IBaseSpace space = NewSpace(kind);
 		string work = TestFolders.NewDir();
@@ -59,5 +60,56 @@ public class BaseSpaceTests {
 		Assert.True(space.Delete("moved"));
 		Assert.ThrowsAny<Exception>(() => space.Delete("moved"));
 		Assert.Empty(space.EnumerateDirectories());
+	}
+
+	[Fact]
+	public void SQLiteBaseSpace_stores_what_a_checker_finds_and_releases_it() {
+		string spaceDir = TestFolders.NewDir(), work = TestFolders.NewDir(), released = TestFolders.NewDir();
+		TestFolders.Write(work, "dir/a.txt", "A");
+		TestFolders.Write(work, "b.txt", "B");
+		SQLiteBaseSpace space = new(spaceDir);
+		Checker checker = new(space, work, work.Length + 1, new GitIgnoreManager(work));
+
+		Assert.All(checker.CheckLevel2().ToList(), op => Assert.True(op.Execute()));
+		Assert.Empty(checker.CheckLevel2());
+		new BaseReleaser(space, released, new GitIgnoreManager(released)).ReleaseAll();
+
+		Assert.Equal("A", File.ReadAllText(Path.Combine(released, "dir/a.txt")));
+		Assert.Equal("B", File.ReadAllText(Path.Combine(released, "b.txt")));
+		Assert.Equal(["indexer.db", "part_1.db"], Directory.GetFiles(spaceDir).Select(Path.GetFileName).Order());
+	}
+
+	[Fact]
+	public void SQLiteBaseSpace_moves_a_folder_with_what_it_holds() {
+		string work = TestFolders.NewDir();
+		SQLiteBaseSpace space = new(TestFolders.NewDir());
+		space.Add(work, "d");
+		space.Add(work, "dd");
+		space.Add(TestFolders.Write(work, "f.txt", "F"), "d/f.txt");
+
+		Assert.True(space.Move("d", "e"));
+		Assert.Equal(["dd", "e"], space.EnumerateDirectories().Order());
+		Assert.Equal(["e/f.txt"], space.EnumerateFiles());
+		Assert.Equal("F", TestFolders.Read(space, "e/f.txt"));
+		Assert.Throws<FileNotFoundException>(() => space.GetReaderStream("d/f.txt"));
+		Assert.Throws<InvalidOperationException>(() => space.GetReaderStream("e"));
+		Assert.False(space.Move("d", "g"));
+	}
+
+	[Fact]
+	public void SQLiteBaseSpace_fills_segments_by_their_remaining_space() {
+		string spaceDir = TestFolders.NewDir(), work = TestFolders.NewDir();
+		SQLiteBaseSpace space = new(spaceDir);
+		string almostASegment = TestFolders.Write(work, "a.bin", new string('a', 2_000_000));
+
+		Assert.True(space.Add(almostASegment, "a.bin"));
+		Assert.True(space.Delete("a.bin"));
+		Assert.True(space.Add(almostASegment, "b.bin"));
+		Assert.False(File.Exists(Path.Combine(spaceDir, "part_2.db")));
+
+		Assert.True(space.Add(TestFolders.Write(work, "c.bin", new string('c', 3_000_000)), "c.bin"));
+		Assert.True(File.Exists(Path.Combine(spaceDir, "part_2.db")));
+		Assert.Equal(3_000_000, space.GetReaderStream("c.bin").Length);
+		Assert.Equal(2_000_000, space.GetReaderStream("b.bin").Length);
 	}
 }
