@@ -100,9 +100,6 @@ namespace JustRealSync
         /// </summary>
         public bool Move(string oldPathInSpace, string pathInSpace)
         {
-            if (!CheckPathInSpaceExists(oldPathInSpace, out _))
-                return false;
-
             // Only a folder has rows under its path followed by a separator.
             var movedRows = new List<(string Filename, long? SegmentId)>();
             using (var selectMovedRowsCmd = new SqliteCommand(@"
@@ -118,6 +115,9 @@ namespace JustRealSync
                     movedRows.Add((reader.GetString(0), reader.IsDBNull(1) ? null : reader.GetInt64(1)));
                 }
             }
+
+            if (movedRows.Count == 0)
+                return false;
 
             foreach (var (filename, segmentId) in movedRows)
             {
