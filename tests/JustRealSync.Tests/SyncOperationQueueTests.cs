@@ -10,6 +10,14 @@ public class SyncOperationQueueTests {
 			_ => new RenameSyncOperation(op[1], op[2], 0, null!),
 		});
 
+	private static SyncOperationQueue Integrate(string ops) {
+		SyncOperationQueue queue = new();
+		foreach(SyncOperation op in Parse(ops)) {
+			queue.Integrate(op);
+		}
+		return queue;
+	}
+
 	private static string Drain(SyncOperationQueue queue) {
 		List<string> ops = [];
 		while(queue.TryDequeue(out SyncOperation op)) {
@@ -21,10 +29,7 @@ public class SyncOperationQueueTests {
 
 	[Fact]
 	public void Operations_on_other_paths_are_dequeued_in_order() {
-		SyncOperationQueue queue = new();
-		foreach(SyncOperation op in Parse("Create a|Change b|Delete c")) {
-			queue.Integrate(op);
-		}
+		SyncOperationQueue queue = Integrate("Create a|Change b|Delete c");
 		Assert.True(queue.TryDequeue(out SyncOperation first));
 		queue.ReEnqueue(first);
 		Assert.Equal("Change b|Delete c|Create a", Drain(queue));
@@ -48,17 +53,12 @@ public class SyncOperationQueueTests {
 	[InlineData("Delete a|Create a", "Change a")]
 	[InlineData("Rename a b|Create c|Change b", "Rename a b|Change b|Create c")]
 	public void Integrate_merges_by_the_combine_rules(string integrated, string expected) {
-		SyncOperationQueue queue = new();
-		foreach(SyncOperation op in Parse(integrated)) {
-			queue.Integrate(op);
-		}
-		Assert.Equal(expected, Drain(queue));
+		Assert.Equal(expected, Drain(Integrate(integrated)));
 	}
 
 	[Fact]
 	public void Integrate_refuses_a_pair_without_a_rule() {
-		SyncOperationQueue queue = new();
-		queue.Integrate(Parse("Delete a").Single());
+		SyncOperationQueue queue = Integrate("Delete a");
 		Assert.ThrowsAny<Exception>(() => queue.Integrate(Parse("Change a").Single()));
 	}
 }
