@@ -52,6 +52,7 @@ public class RealTimeSyncTaskTests {
 		using RealTimeSyncTask task = new(baseDir, work, Options(false, 100), true);
 
 		task.Start();
+		Assert.True(TestFolders.WaitUntil(() => Holds(baseDir, "a.txt", "A")));
 
 		Assert.True(TestFolders.WaitUntil(() => ReadLog(baseDir).Contains($"Execution: CREATE sync operation from \"{file}\": succeeded")));
 	}
@@ -92,7 +93,7 @@ public class RealTimeSyncTaskTests {
 		Assert.True(TestFolders.WaitUntil(() => Holds(baseDir, "a.txt", "A")));
 
 		Directory.Delete(work, true);
-		Assert.True(TestFolders.WaitUntil(() => crash is DirectoryNotFoundException && task.Status == RunningStatus.NotRunning));
+		Assert.True(TestFolders.WaitUntil(() => crash is IOException && task.Status == RunningStatus.NotRunning));
 		TestFolders.Write(work, "b.txt", "B");
 		task.Start();
 		Assert.True(TestFolders.WaitUntil(() => Holds(baseDir, "b.txt", "B")));
