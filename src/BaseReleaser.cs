@@ -82,10 +82,10 @@ public class BaseReleaser {
 			}
 		}
 
-		// The directory list is taken up front, so a parent deleted recursively can still have its
-		// children listed afterwards. Those children then raise DirectoryNotFoundException, which
-		// is swallowed.
-		foreach(string dirPath in Directory.GetDirectories(this.WorkingRootPath, "*", SearchOption.AllDirectories)) {
+		// The directory list is taken up front and walked backwards, so children come before their
+		// parent. Each directory is deleted only when empty, so one that still holds ignored files
+		// raises an IOException and is kept, which is swallowed.
+		foreach(string dirPath in Enumerable.Reverse(Directory.GetDirectories(this.WorkingRootPath, "*", SearchOption.AllDirectories))) {
 			//ex: Project/dir1/dir2
 			string pathInSpaceEquivalent = this.GetPathInSpaceEquivalent(dirPath);
 			if(!this.IgnoreManager.Accepts(pathInSpaceEquivalent, true)) {
@@ -95,8 +95,8 @@ public class BaseReleaser {
 			if(!this.BaseSpace.ContainsDirectory(pathInSpaceEquivalent)) {
 				//dir doesn't exist in ArchiveBase, delete it from project
 				try {
-					Directory.Delete(dirPath, true);
-				} catch(DirectoryNotFoundException) {
+					Directory.Delete(dirPath, false);
+				} catch(IOException) {
 				}
 			}
 		}

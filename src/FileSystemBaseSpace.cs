@@ -72,6 +72,11 @@ public class FileSystemBaseSpace : IBaseSpace {
 		string fsPath = this.GetFSPath(pathInSpace);
 
 		if(Directory.Exists(fsPath)) {
+			// Clears the read-only flag of every file inside, which would otherwise make the
+			// recursive delete throw.
+			foreach(string filePath in Directory.GetFiles(fsPath, "*", SearchOption.AllDirectories)) {
+				File.SetAttributes(filePath, File.GetAttributes(filePath) & ~FileAttributes.ReadOnly);
+			}
 			Directory.Delete(fsPath, true);
 		} else if(File.Exists(fsPath)) {
 			//remove readonly attribute

@@ -30,7 +30,7 @@ public class FileTokenUtil {
 		) {
 		// The same hash instance is reused for both streams, which is fine because ComputeHash
 		// resets its state on each call.
-		HashAlgorithm md5 = MD5.Create();
+		using HashAlgorithm md5 = MD5.Create();
 
 		byte[] fileSignature;
 		// Opens with full sharing, so a file that is still being written in the working folder can

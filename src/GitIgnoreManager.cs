@@ -81,7 +81,7 @@ public class GitIgnoreManager {
 
 	/// <summary>
 	/// Chooses the decoding from the leading byte-order mark. Files without a recognised mark are
-	/// read as ASCII.
+	/// read as UTF-8, which reads plain ASCII the same.
 	/// </summary>
 	private static Encoding GetEncoding(string filename) {
 		// Read the BOM
@@ -112,6 +112,6 @@ public class GitIgnoreManager {
 		if (bom[0] == 0 && bom[1] == 0 && bom[2] == 0xfe && bom[3] == 0xff)
 			return new UTF32Encoding(true, true);
 
-		return Encoding.ASCII;
+		return Encoding.UTF8;
 	}
 }

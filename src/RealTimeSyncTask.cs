@@ -207,6 +207,8 @@ public class RealTimeSyncTask : IDisposable {
 	}
 
 	private void Run() {
+		// Each start opens a new log file, so the previous one is closed first.
+		this._logger?.Dispose();
 		this._logger = Logger.CreateLogger(this);
 		this.Status = RunningStatus.Starting;
 
@@ -407,6 +409,12 @@ public class RealTimeSyncTask : IDisposable {
 	public void Dispose() {
 		if(!this._DisposedValue) {
 			this.Stop();
+			// After a crash the worker ends by itself, so it is waited for before what it uses is
+			// released.
+			this._runningThread?.Join();
+			this._watcher?.Dispose();
+			this._shutdownEvent.Dispose();
+			this._logger?.Dispose();
 
 			this._DisposedValue = true;
 		}

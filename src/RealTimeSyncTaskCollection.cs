@@ -28,15 +28,33 @@ public class RealTimeSyncTaskCollection : ObservableCollection<RealTimeSyncTask>
 			File.Create(TasksListCsvPath).Dispose();
 		}
 
-		this.LoadCsv();
+		// A row that fails to load leaves the tasks already loaded running, so they are stopped
+		// before the failure is passed on.
+		try {
+			this.LoadCsv();
+		} catch {
+			this.Dispose();
+			throw;
+		}
+	}
+
+	/// <summary>
+	/// Clear raises a reset that names no old items, so the tasks are removed one by one instead,
+	/// and each is stopped and disposed as any removed task is.
+	/// </summary>
+	protected override void ClearItems() {
+		while(this.Count > 0) {
+			this.RemoveAt(this.Count - 1);
+		}
 	}
 
 	/// <summary>
 	/// Every add or remove flows through here, so subscribing, starting, disposing and saving stay
-	/// in step with the list contents.
+	/// in step with the list contents. A move names its task as both old and new item, and only
+	/// saves the new order.
 	/// </summary>
 	protected override void OnCollectionChanged(System.Collections.Specialized.NotifyCollectionChangedEventArgs e) {
-		if(e.OldItems != null) {
+		if(e.OldItems != null && e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Move) {
 			foreach(RealTimeSyncTask rtSyncTask in e.OldItems) {
 				rtSyncTask.StatusChanged -= this.RtSyncTask_StatusChanged;
 				rtSyncTask.Crashed       -= this.RtSyncTask_Crashed;
@@ -45,7 +63,7 @@ public class RealTimeSyncTaskCollection : ObservableCollection<RealTimeSyncTask>
 			}
 		}
 
-		if(e.NewItems != null) {
+		if(e.NewItems != null && e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Move) {
 			foreach (RealTimeSyncTask rtSyncTask in e.NewItems) {
 				// Base paths must be unique, compared with exact ordinal string equality. The
 				// duplicate is removed again before the throw; that removal re-enters this method
@@ -109,10 +127,11 @@ public class RealTimeSyncTaskCollection : ObservableCollection<RealTimeSyncTask>
 	private void SaveCsv() {
 		StringBuilder sb = new();
 		foreach(RealTimeSyncTask rtSyncTask in this) {
-			// Must stay in the column order that LoadCsv reads.
+			// Must stay in the column order that LoadCsv reads. The paths are quoted, with their
+			// quotes doubled, so that a comma in a path stays inside its field.
 			string lineContent =
-				$"{rtSyncTask.BaseRootPath},"                              +
-				$"{rtSyncTask.WorkingRootPath},"                           +
+				$"\"{rtSyncTask.BaseRootPath.Replace("\"", "\"\"")}\","      +
+				$"\"{rtSyncTask.WorkingRootPath.Replace("\"", "\"\"")}\","   +
 				$"{rtSyncTask.Options.WorkingFrequencyMS},"                +
 				$"{rtSyncTask.Options.PassiveFrequencyMS},"                +
 				$"{rtSyncTask.Options.CheckLevel2IntervalMS},"             +

@@ -88,10 +88,9 @@ namespace JustRealSync
                 return wasFile;
             }
 
-            // Delete must succeed before the transfer runs, so updating a path that is not in the
-            // index returns false and writes nothing.
-            return Delete(pathInSpace)
-                && TransferFile(sourcePath, pathInSpace, overwrite: true);
+            // The transfer deletes the old entry once the source is read, so updating a path that
+            // is not in the index returns false and writes nothing.
+            return TransferFile(sourcePath, pathInSpace, overwrite: true);
         }
 
         /// <summary>
@@ -173,8 +172,9 @@ namespace JustRealSync
                 if (fileSize is null)
                     throw new Exception("fileSize should have value if file has segment (not a directory)");
 
-                // Gives the file's bytes back to the segment budget so later files can reuse it.
-                UpdateSegmentSpace(segmentId.Value, fileSize.Value, UpdateSegmentSpaceType.Increase);
+                // Gives the file's bytes back to the segment budget so later files can reuse it. A
+                // file larger than the budget took no more than the budget.
+                UpdateSegmentSpace(segmentId.Value, Math.Min(fileSize.Value, DB_SPLIT_LENGTH), UpdateSegmentSpaceType.Increase);
                 DeleteFileFromSegment(segmentId.Value, pathInSpace);
             }
 
@@ -317,7 +317,7 @@ namespace JustRealSync
         {
             using var command = new SqliteCommand("SELECT COUNT(1) FROM indexes WHERE filename = @filename", _indexerConnection);
             command.Parameters.AddWithValue("@filename", pathInSpace);
-            // Counts directory rows too, so ContainsFile is also true for a stored directory.
+            // Counts directory rows too, so a file is never added over a stored directory.
             return (long)command.ExecuteScalar() > 0;
         }
 
@@ -325,7 +325,7 @@ namespace JustRealSync
             => CheckPathInSpaceExists(pathInSpace, out var isDirectory) && isDirectory;
 
         public bool ContainsFile(string pathInSpace)
-            => CheckFileExists(pathInSpace);
+            => CheckPathInSpaceExists(pathInSpace, out var isDirectory) && !isDirectory;
 
         public DateTime GetLastModifiedTime(string pathInSpace)
         {
@@ -338,16 +338,19 @@ namespace JustRealSync
 
         private bool TransferFile(string sourcePath, string pathInSpace, bool overwrite)
         {
-            // With overwrite the caller has already deleted the old entry, so only the add path
-            // needs this guard.
+            // With overwrite the old entry is deleted below, so only the add path needs this guard.
             if(!overwrite && CheckFileExists(pathInSpace))
                 throw new Exception("File already exists and overwrite is not allowed.");
 
             Exception? exception = null;
             try
             {
-                var fileInfo = new FileInfo(sourcePath);
-                var fileSize = fileInfo.Length;
+                // The source is read before anything is written, so a source that cannot be read
+                // leaves the space as it was.
+                var fileData = File.ReadAllBytes(sourcePath);
+                long fileSize = fileData.Length;
+                if (overwrite && !Delete(pathInSpace))
+                    return false;
 
                 var bestSegment = DetermineBestSegment(fileSize);
                 if (bestSegment == null)
@@ -362,10 +365,8 @@ namespace JustRealSync
                     bestSegment.RemainingSpace -= fileSize;
                 }
 
-                // The index row is written before the data, so a failure reading the source leaves
-                // an index entry and reserved space without data.
                 InsertFileIndex(sourcePath, pathInSpace, bestSegment.Index, fileSize);
-                InsertFileDataInSegment(bestSegment.Index, pathInSpace, sourcePath, overwrite);
+                InsertFileDataInSegment(bestSegment.Index, pathInSpace, fileData, overwrite);
             }
             catch(Exception ex)
             {
@@ -440,7 +441,7 @@ namespace JustRealSync
 
         private void InsertFileIndex(string sourcePath, string pathInSpace, long segmentId, long fileSize)
         {
-            // Local time is stored here, while directories store UTC ticks.
+            // Local time is stored, as for directories.
             var lastWriteDate = File.GetLastWriteTime(sourcePath);
             var lastWriteDateTicks = lastWriteDate.Ticks;
 
@@ -454,10 +455,8 @@ namespace JustRealSync
             insertFileCmd.ExecuteNonQuery();
         }
 
-        private void InsertFileDataInSegment(long segmentId, string pathInSpace, string sourcePath, bool overwrite)
+        private void InsertFileDataInSegment(long segmentId, string pathInSpace, byte[] fileData, bool overwrite)
         {
-            var fileData = File.ReadAllBytes(sourcePath);
-
             using var partitionDbConnection = GetSegmentConnection(segmentId);
 
             // A new segment database starts empty, so its table is created on the first write.
@@ -490,8 +489,8 @@ namespace JustRealSync
 
         private void CreateDirectory(string sourcePath, string pathInSpace)
         {
-            // Directory rows get only a name and a UTC write time; base_index and size stay null.
-            var lastWriteDate = File.GetLastWriteTimeUtc(sourcePath);
+            // Directory rows get only a name and a local write time; base_index and size stay null.
+            var lastWriteDate = File.GetLastWriteTime(sourcePath);
             var lastWriteDateTicks = lastWriteDate.Ticks;
 
             using var insertDirectoryCmd = new SqliteCommand(@"

@@ -12,7 +12,9 @@ public class BaseReleaserTests {
 		TestFolders.Write(baseDir, "base.log", "ignored in the base");
 		TestFolders.Write(work, "work.log", "ignored in the working folder");
 		TestFolders.Write(work, "extra.txt", "not in the base");
-		TestFolders.Write(work, "extradir/x.txt", "not in the base");
+		TestFolders.Write(work, "extradir/deep/x.txt", "not in the base");
+		TestFolders.Write(work, "holds/x.txt", "not in the base");
+		TestFolders.Write(work, "holds/deep/work.log", "ignored, in a folder the base lacks");
 
 		new BaseReleaser(new FileSystemBaseSpace(baseDir), work, new GitIgnoreManager(work)).ReleaseAll();
 
@@ -22,5 +24,7 @@ public class BaseReleaserTests {
 		Assert.False(File.Exists(Path.Combine(work, "base.log")));
 		Assert.False(File.Exists(Path.Combine(work, "extra.txt")));
 		Assert.False(Directory.Exists(Path.Combine(work, "extradir")));
+		Assert.False(File.Exists(Path.Combine(work, "holds/x.txt")));
+		Assert.True(File.Exists(Path.Combine(work, "holds/deep/work.log")));
 	}
 }

@@ -112,4 +112,20 @@ public class BaseSpaceTests {
 		Assert.Equal(3_000_000, space.GetReaderStream("c.bin").Length);
 		Assert.Equal(2_000_000, space.GetReaderStream("b.bin").Length);
 	}
+
+	[Fact]
+	public void SQLiteBaseSpace_keeps_what_it_held_when_a_source_cannot_be_read() {
+		string work = TestFolders.NewDir();
+		SQLiteBaseSpace space = new(TestFolders.NewDir());
+		space.Add(TestFolders.Write(work, "a.txt", "A"), "a.txt");
+		string tooLarge = Path.Combine(work, "large.bin");
+		using(FileStream stream = File.Create(tooLarge)) {
+			stream.SetLength(Array.MaxLength + 1L); // sparse, and too large to read into an array
+		}
+
+		Assert.False(space.Add(tooLarge, "large.bin"));
+		Assert.False(space.ContainsFile("large.bin"));
+		Assert.False(space.Update(tooLarge, "a.txt"));
+		Assert.Equal("A", TestFolders.Read(space, "a.txt"));
+	}
 }
