@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.ComponentModel.Design;
 using System.Linq;
 
 
@@ -99,13 +98,12 @@ namespace JustRealSync
             // Rename + Rename = Rename
             if (st1 is RenameSyncOperation rt && st2 is RenameSyncOperation rt2)
             {
-                string ogPath = rt.OldSourcePath;
-                string newPah = rt2.SourcePath;
+                string originalPath = rt.OldSourcePath;
+                string newPath = rt2.SourcePath;
                 // A rename back to the original path, for example a to b then b to a, leaves
                 // nothing to do.
-                if (ogPath == newPah) yield break;
-                RenameSyncOperation ogrt2 = new(ogPath, newPah, rt2.TrimLength, rt2.BaseSpace);
-                yield return ogrt2;
+                if (originalPath == newPath) yield break;
+                yield return new RenameSyncOperation(originalPath, newPath, rt2.TrimLength, rt2.BaseSpace);
                 yield break;
             }
 
@@ -114,8 +112,7 @@ namespace JustRealSync
             {
                 // The file already exists at the destination, so a delete followed by a create
                 // collapses into an update of its contents.
-                ChangeSyncOperation cs = new(st2.SourcePath, st2.TrimLength, st2.BaseSpace);
-                yield return cs;
+                yield return new ChangeSyncOperation(st2.SourcePath, st2.TrimLength, st2.BaseSpace);
                 yield break;
             }
 
