@@ -43,7 +43,7 @@ namespace JustRealSync
 
             // A row with a null base_index is a directory; a file row always holds its segment id
             // and size.
-            using (var createFilesTableCmd = new SqliteCommand(@"
+            using (var createIndexesTableCmd = new SqliteCommand(@"
                 CREATE TABLE IF NOT EXISTS indexes (
 	                filename TEXT NOT NULL PRIMARY KEY,
 	                base_index INTEGER,
@@ -51,16 +51,16 @@ namespace JustRealSync
                     size INTEGER
                 );", _indexerConnection))
             {
-                createFilesTableCmd.ExecuteNonQuery();
+                createIndexesTableCmd.ExecuteNonQuery();
             }
 
-            using (var createFilesTableCmd = new SqliteCommand(@"
+            using (var createSegmentsTableCmd = new SqliteCommand(@"
                 CREATE TABLE IF NOT EXISTS segments (
 	                segment INTEGER NOT NULL PRIMARY KEY,
 	                remaining_space INTEGER NOT NULL
                 );", _indexerConnection))
             {
-                createFilesTableCmd.ExecuteNonQuery();
+                createSegmentsTableCmd.ExecuteNonQuery();
             }
 
             Console.WriteLine("Indexer successfully created");
@@ -233,7 +233,7 @@ namespace JustRealSync
                 WHERE filename = @filename", _indexerConnection))
             {
                 getSegmentCommand.Parameters.AddWithValue("@filename", pathInArchive);
-                using var reader = getSegmentCommand.ExecuteReader(); ;
+                using var reader = getSegmentCommand.ExecuteReader();
                 if (reader.Read())
                 {
                     // A null base_index marks a directory, which has no data to read.
@@ -442,8 +442,7 @@ namespace JustRealSync
         private void InsertFileIndex(string sourcePath, string pathInSpace, long segmentId, long fileSize)
         {
             // Local time is stored, as for directories.
-            var lastWriteDate = File.GetLastWriteTime(sourcePath);
-            var lastWriteDateTicks = lastWriteDate.Ticks;
+            var lastWriteDateTicks = File.GetLastWriteTime(sourcePath).Ticks;
 
             using var insertFileCmd = new SqliteCommand(@"
                 INSERT INTO indexes (filename, base_index, last_write_date, size)
@@ -490,8 +489,7 @@ namespace JustRealSync
         private void CreateDirectory(string sourcePath, string pathInSpace)
         {
             // Directory rows get only a name and a local write time; base_index and size stay null.
-            var lastWriteDate = File.GetLastWriteTime(sourcePath);
-            var lastWriteDateTicks = lastWriteDate.Ticks;
+            var lastWriteDateTicks = File.GetLastWriteTime(sourcePath).Ticks;
 
             using var insertDirectoryCmd = new SqliteCommand(@"
                     INSERT OR REPLACE INTO indexes (filename, last_write_date)
