@@ -68,7 +68,7 @@ public class RealTimeSyncTask : IDisposable {
 	/// Base space that the class is working from. Mostly using in order to check for differences with the working folder.
 	/// </summary>
 	private readonly IBaseSpace _baseSpace;
-	private readonly BaseReleaser _bReleaser;
+	private readonly BaseReleaser _baseReleaser;
 
 	
 	/// <summary>
@@ -147,7 +147,7 @@ public class RealTimeSyncTask : IDisposable {
 		// when the base folder does not exist.
 		this._ignoreManager = new(workingRootPath);
 
-		this._bReleaser = new (this._baseSpace, workingRootPath, this._ignoreManager);
+		this._baseReleaser = new (this._baseSpace, workingRootPath, this._ignoreManager);
 
 		this._checker = new (this._baseSpace, workingRootPath, this._workingRootPathTrimLength, this._ignoreManager);
 	}
@@ -215,7 +215,7 @@ public class RealTimeSyncTask : IDisposable {
 		// A newly created base is not released into the working folder, so the working folder's
 		// existing contents are kept.
 		if (!this._isNewBase)
-			this._bReleaser.ReleaseAll();
+			this._baseReleaser.ReleaseAll();
 
 		/*
 		 * Why the releaser is not done before, in the same method that initialized the watcher ?
@@ -349,27 +349,22 @@ public class RealTimeSyncTask : IDisposable {
 			return;
 		}
 
-		RenameSyncOperation renameEvent = new(e.OldFullPath, e.FullPath, this._workingRootPathTrimLength, this._baseSpace);
-		this._newSyncOps.Enqueue(renameEvent);
+		this._newSyncOps.Enqueue(new RenameSyncOperation(e.OldFullPath, e.FullPath, this._workingRootPathTrimLength, this._baseSpace));
 	}
 
 	// Possible deleting of folder or files
 	private void Watcher_Deleted(object sender, FileSystemEventArgs e) {
-		DeleteSyncOperation delEvent = new(e.FullPath, this._workingRootPathTrimLength, this._baseSpace);
-		this._newSyncOps.Enqueue(delEvent);
+		this._newSyncOps.Enqueue(new DeleteSyncOperation(e.FullPath, this._workingRootPathTrimLength, this._baseSpace));
 	}
 
 	// Possible creation of folder or files
 	private void Watcher_Created(object sender, FileSystemEventArgs e) {
-		CreateSyncOperation creaEvent = new(e.FullPath, this._workingRootPathTrimLength, this._baseSpace);
-		this._newSyncOps.Enqueue(creaEvent);
+		this._newSyncOps.Enqueue(new CreateSyncOperation(e.FullPath, this._workingRootPathTrimLength, this._baseSpace));
 	}
 
 	// Possible changing of folder or files
 	private void Watcher_Changed(object sender, FileSystemEventArgs e) {
-		ChangeSyncOperation updEvent = new (e.FullPath, this._workingRootPathTrimLength, this._baseSpace);
-
-		this._newSyncOps.Enqueue(updEvent);
+		this._newSyncOps.Enqueue(new ChangeSyncOperation(e.FullPath, this._workingRootPathTrimLength, this._baseSpace));
 	}
 	
 	/// <summary>
