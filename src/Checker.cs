@@ -70,8 +70,7 @@ public class Checker {
 			}
 
 			//check existence
-			bool containsDir = this.BaseSpace.ContainsDirectory(pathInSpace);
-			if(!containsDir) {
+			if(!this.BaseSpace.ContainsDirectory(pathInSpace)) {
 				//dir not in base, create it in base
 				yield return new CreateSyncOperation(dirPath, this._workingRootPathTrimLength, this.BaseSpace);
 				continue;
@@ -90,8 +89,7 @@ public class Checker {
 			}
 
 			//check existence
-			bool containsFile = this.BaseSpace.ContainsFile(pathInSpace);
-			if(!containsFile) {
+			if(!this.BaseSpace.ContainsFile(pathInSpace)) {
 				//file not in base, create it in base
 				yield return new CreateSyncOperation(filePath, this._workingRootPathTrimLength, this.BaseSpace);
 				continue;
