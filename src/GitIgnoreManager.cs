@@ -73,9 +73,6 @@ public class GitIgnoreManager {
 		}
 		catch {
 			//degraded behaviour
-			if(this._parser == null) {
-				this._parser = null;
-			}
 		}
 	}
 
