@@ -68,7 +68,7 @@ public class RealTimeSyncTaskCollection : ObservableCollection<RealTimeSyncTask>
 				// Base paths must be unique, compared with exact ordinal string equality. The
 				// duplicate is removed again before the throw; that removal re-enters this method
 				// and disposes it.
-				if(this.Any(ex => ex != rtSyncTask && ex.BaseRootPath == rtSyncTask.BaseRootPath)) {
+				if(this.Any(other => other != rtSyncTask && other.BaseRootPath == rtSyncTask.BaseRootPath)) {
 					this.Remove(rtSyncTask);
 					throw new Exception("A task with the same base path already exist.");
 				}
